@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Windows;
 using Microsoft.Win32;
+using CommandLine;
 using WELNEVEL.SystemEx.Localization;
 using Ionic.Zip;
 using WELNEVEL.NAVIS.MapRegister.Properties;
