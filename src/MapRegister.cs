@@ -179,8 +179,7 @@ namespace WELNEVEL.NAVIS.MapRegister
             string usedDataPath = string.Empty;
             if (!CheckRegistrationExists(dataName, out usedDataPath))
             {
-                // usedDataPath is null here, so the message shows no name.
-                ShowErrorCommon(string.Format(TH.Localise("E_DS_NOT_REGISTERED"), usedDataPath), WinType.form, ownerForm);
+                ShowErrorCommon(string.Format(TH.Localise("E_DS_NOT_REGISTERED"), dataName), WinType.form, ownerForm);
                 return true;
             }
 
