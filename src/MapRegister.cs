@@ -273,6 +273,7 @@ namespace WELNEVEL.NAVIS.MapRegister
             foreach (var zipFilename in zipFilenames)
             {
                 List<string> datasetFolders = new List<string>();
+                List<string> foldersToDelete = new List<string>();
                 try
                 {
                     using (ZipFile zip = ZipFile.Read(zipFilename))
@@ -308,11 +309,9 @@ namespace WELNEVEL.NAVIS.MapRegister
 
                                     if (rslt)
                                     {
-                                        // Existing folders are deleted during the scan, so
-                                        // declining a later folder or finding a bad entry can
-                                        // leave earlier folders already removed.
-                                        if (Directory.Exists(datasetFolder))
-                                            Directory.Delete(datasetFolder, true);
+                                        // Existing folders are deleted only once the whole zip
+                                        // has passed the checks, right before extraction.
+                                        foldersToDelete.Add(datasetFolder);
                                     }
                                     else
                                     {
@@ -326,6 +325,12 @@ namespace WELNEVEL.NAVIS.MapRegister
 
                         if (skipZip)
                             continue;
+
+                        foreach (var datasetFolder in foldersToDelete)
+                        {
+                            if (Directory.Exists(datasetFolder))
+                                Directory.Delete(datasetFolder, true);
+                        }
 
                         // Extraction runs only after every entry has passed the checks.
                         zip.ExtractAll(destination);
