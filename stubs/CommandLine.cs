@@ -47,10 +47,8 @@ namespace CommandLine
         {
             var fields = options.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
             var optionFields = fields.Where(f => f.IsDefined(typeof(OptionAttribute), false)).ToList();
-            var valueField = fields.FirstOrDefault(f => f.IsDefined(typeof(ValueListAttribute), false));
-            var values = valueField == null ?
-                new ArrayList() :
-                (IList)Activator.CreateInstance(valueField.GetCustomAttribute<ValueListAttribute>().ConcreteType);
+            var valueField = fields.Single(f => f.IsDefined(typeof(ValueListAttribute), false));
+            var values = (IList)Activator.CreateInstance(valueField.GetCustomAttribute<ValueListAttribute>().ConcreteType);
             var given = new HashSet<FieldInfo>();
             string error = null;
 
@@ -99,8 +97,7 @@ namespace CommandLine
                 return false;
             }
 
-            if (valueField != null)
-                valueField.SetValue(options, values);
+            valueField.SetValue(options, values);
             return true;
         }
     }
