@@ -35,9 +35,10 @@ namespace WELNEVEL.NAVIS.MapRegister
         public string TargetPathAsArgument
         {
             get {
+                // Trailing backslashes are doubled so they do not escape the closing quote.
                 return TargetPath == null ?
                     string.Empty : 
-                    string.Format("--{0}=\"{1}\" ", TARGET_PATH, TargetPath); }
+                    string.Format("--{0}=\"{1}\" ", TARGET_PATH, TargetPath + new string('\\', TargetPath.Length - TargetPath.TrimEnd('\\').Length)); }
         }
 
         public string ActionAsArgument

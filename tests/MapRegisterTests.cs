@@ -10,13 +10,15 @@ namespace WELNEVEL.NAVIS.MapRegister.Tests
 {
     public class CmdOptionsTests
     {
-        [Fact]
-        public void RelaunchArgumentsParseBackToTheSameOptions()
+        [Theory]
+        [InlineData(@"C:\Map Data")]
+        [InlineData(@"C:\")]
+        public void RelaunchArgumentsParseBackToTheSameOptions(string targetPath)
         {
             var options = new CmdOptions
             {
                 Action = CmdOptions.DEREGISTRATION,
-                TargetPath = @"C:\Map Data",
+                TargetPath = targetPath,
                 Items = new[] { @"C:\Down loads\a.zip", @"D:\b.zip" }
             };
 
