@@ -337,7 +337,7 @@ namespace WELNEVEL.NAVIS.MapRegister
 
                         foreach (var dataName in datasetFolders)
                         {
-                            if (!RegisterDataSet(Path.Combine(destination, dataName), ownerWin))
+                            if (!RegisterDataSetCommon(Path.Combine(destination, dataName), type, ownerForm, ownerWin))
                             {
                                 // A folder that fails registration is removed so no unregistered
                                 // data stays behind.
