@@ -221,7 +221,8 @@ namespace WELNEVEL.NAVIS.MapRegister
             }
 
             // false: a value already missing is not an error.
-            key.DeleteValue(dataName, false);
+            using (key)
+                key.DeleteValue(dataName, false);
             return true;
         }
 
