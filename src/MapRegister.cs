@@ -201,13 +201,15 @@ namespace WELNEVEL.NAVIS.MapRegister
             RegistryKey hklm = Registry.LocalMachine;
             RegistryKey key = hklm.OpenSubKey(GetRegistrySubPath(), true);
 
-            // fallback check for Win10 64bit
-            if (key == null)
+            // fallback check for Win10 64bit, also when the value is not in the first key, as in
+            // CheckRegistrationExists
+            if (key == null || key.GetValue(dataName) == null)
             {
                 // A 32-bit process on a 64-bit OS is redirected into the Wow6432Node view, so the
                 // doubled path is tried as well.
                 if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
                 {
+                    key?.Close();
                     key = hklm.OpenSubKey(GetAnotherRegistrySubPath(), true);
                 }
             }
