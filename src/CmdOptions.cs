@@ -23,10 +23,10 @@ namespace WELNEVEL.NAVIS.MapRegister
         public const string DEREGISTRATION = "deregistration";
         public const string ACTION = "action";
 
-        [Option(null, "target", Required = false, HelpText = "Target folder for datasets.")]
+        [Option(null, TARGET_PATH, Required = false, HelpText = "Target folder for datasets.")]
         public string TargetPath = null;
 
-        [Option(null, "action", Required = false, HelpText = "Action type")]
+        [Option(null, ACTION, Required = false, HelpText = "Action type")]
         public string Action = null;
 
         [ValueList(typeof(List<string>))]

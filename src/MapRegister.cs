@@ -179,15 +179,15 @@ namespace WELNEVEL.NAVIS.MapRegister
             string usedDataPath = string.Empty;
             if (!CheckRegistrationExists(dataName, out usedDataPath))
             {
-                ShowErrorCommon(string.Format(TH.Localise("E_DS_NOT_REGISTERED"), dataName), WinType.form, ownerForm);
+                ShowErrorCommon(string.Format(TH.Localise(TH.E_DS_NOT_REGISTERED), dataName), WinType.form, ownerForm);
                 return true;
             }
 
             //delete folder
             if (Directory.Exists(usedDataPath))
             {
-                var message = string.Format(TH.Localise("C_FOLDER_DELETE"), usedDataPath);
-                var caption = TH.Localise("T_WIN_TITLE");
+                var message = string.Format(TH.Localise(TH.C_FOLDER_DELETE), usedDataPath);
+                var caption = TH.Localise(TH.T_WIN_TITLE);
                 var rslt = ShowQuestion(message, caption, WinType.form, ownerForm);
                 // The folder is deleted before the registry value, so declining leaves both in
                 // place, and a later failure leaves the value pointing at a removed folder.
@@ -217,7 +217,7 @@ namespace WELNEVEL.NAVIS.MapRegister
             if (key == null)
             {
                 var message = string.Format("RegistryKey {0} does not exist", GetRegistrySubPath());
-                var caption = TH.Localise("T_WIN_TITLE");
+                var caption = TH.Localise(TH.T_WIN_TITLE);
                 ShowInfo(message, caption, WinType.form, ownerForm);
                 return true;
             }
@@ -253,8 +253,8 @@ namespace WELNEVEL.NAVIS.MapRegister
                 // The form path always creates the folder without asking.
                 if (askCreateFolder)
                 {
-                    string message = string.Format(TH.Localise("C_FOLDER_NOT_EXIST"), destination);
-                    string caption = TH.Localise("T_WIN_TITLE");
+                    string message = string.Format(TH.Localise(TH.C_FOLDER_NOT_EXIST), destination);
+                    string caption = TH.Localise(TH.T_WIN_TITLE);
                     var rslt = ShowQuestion(message, caption, type, ownerForm, ownerWin);
                     if (rslt)
                         Directory.CreateDirectory(destination);
@@ -295,7 +295,7 @@ namespace WELNEVEL.NAVIS.MapRegister
                                 || !IsInsideFolder(destinationFullPath, Path.Combine(destination, filename))
                                 || !IsInsideFolder(destinationFullPath, Path.Combine(destination, pathParts[0])))
                             {
-                                ShowErrorCommon(string.Format(TH.Localise("C_ZIP_WRONG"), zipFilename), type, ownerForm, ownerWin);
+                                ShowErrorCommon(string.Format(TH.Localise(TH.C_ZIP_WRONG), zipFilename), type, ownerForm, ownerWin);
                                 skipZip = true;
                                 break;
                             }
@@ -306,8 +306,8 @@ namespace WELNEVEL.NAVIS.MapRegister
                                 var datasetFolder = Path.Combine(destination, pathParts[0]);
                                 if (Directory.Exists(datasetFolder))
                                 {
-                                    string message = string.Format(TH.Localise("C_FOLDER_ALREADY_EXIST"), pathParts[0]);
-                                    string caption = TH.Localise("T_WIN_TITLE");
+                                    string message = string.Format(TH.Localise(TH.C_FOLDER_ALREADY_EXIST), pathParts[0]);
+                                    string caption = TH.Localise(TH.T_WIN_TITLE);
                                     var rslt = ShowQuestion(message, caption, type, ownerForm, ownerWin);
 
                                     if (rslt)
@@ -352,7 +352,7 @@ namespace WELNEVEL.NAVIS.MapRegister
                 }
                 catch (Exception e1)
                 {
-                    var message = TH.Localise("T_ERROR") + "\n" + e1.Message;
+                    var message = TH.Localise(TH.T_ERROR) + "\n" + e1.Message;
                     ShowErrorCommon(message, type, ownerForm, ownerWin);
                     continue;
                 }
@@ -417,7 +417,7 @@ namespace WELNEVEL.NAVIS.MapRegister
                     return true;
                 else
                 {
-                    ShowErrorCommon(string.Format(TH.Localise("E_DS_REGISTERED"), usedDataPath), type, ownerForm, ownerWin);
+                    ShowErrorCommon(string.Format(TH.Localise(TH.E_DS_REGISTERED), usedDataPath), type, ownerForm, ownerWin);
                     return false;
                 }
             }

@@ -104,7 +104,7 @@ namespace WELNEVEL.NAVIS.MapRegister
         private void selectZipFiles_Click(object sender, RoutedEventArgs e)
         {
             _zipDialog.Multiselect = true;
-            _zipDialog.Filter = ATranslator<TH>.Localise(TH.ZIP_FILE_FILTER);
+            _zipDialog.Filter = TH.Localise(TH.ZIP_FILE_FILTER);
 
             if (_zipDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                 return;
