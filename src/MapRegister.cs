@@ -112,8 +112,6 @@ namespace WELNEVEL.NAVIS.MapRegister
         internal static bool ShowQuestion(string message, string caption, WinType type, IWin32Window ownerForm, System.Windows.Window ownerWin = null)
         {
             bool result = false;
-            var message1 = message;
-            var caption1 = caption;
 
             // decide whether to show the WPF or legacy Forms dialog
             if (type == WinType.wpf)
@@ -121,9 +119,9 @@ namespace WELNEVEL.NAVIS.MapRegister
                 MessageBoxResult rslt;
                 
                 if (ownerWin != null)
-                    rslt = MessageBox.Show(ownerWin, message1, caption1, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    rslt = MessageBox.Show(ownerWin, message, caption, MessageBoxButton.YesNo, MessageBoxImage.Question);
                 else
-                    rslt = MessageBox.Show(message1, caption1, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    rslt = MessageBox.Show(message, caption, MessageBoxButton.YesNo, MessageBoxImage.Question);
 
                 if (rslt == MessageBoxResult.Yes)
                     result = true;
@@ -134,9 +132,9 @@ namespace WELNEVEL.NAVIS.MapRegister
             {
                 DialogResult rslt;
                 if (ownerForm != null)
-                    rslt = System.Windows.Forms.MessageBox.Show(ownerForm, message1, caption1, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                    rslt = System.Windows.Forms.MessageBox.Show(ownerForm, message, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 else
-                    rslt = System.Windows.Forms.MessageBox.Show(message1, caption1, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                    rslt = System.Windows.Forms.MessageBox.Show(message, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 
                 if (rslt == DialogResult.Yes)
                     result = true;
@@ -149,23 +147,21 @@ namespace WELNEVEL.NAVIS.MapRegister
 
         internal static void ShowInfo(string message, string caption, WinType type, IWin32Window ownerForm, System.Windows.Window ownerWin = null)
         {
-            var message1 = message;
-            var caption1 = caption;
 
             // decide whether to show the WPF or legacy Forms dialog
             if (type == WinType.wpf)
             {
                 if (ownerWin != null)
-                    MessageBox.Show(ownerWin, message1, caption1, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(ownerWin, message, caption, MessageBoxButton.OK, MessageBoxImage.Information);
                 else
-                    MessageBox.Show(message1, caption1, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else if (type == WinType.form)
             {
                 if (ownerForm != null)
-                    System.Windows.Forms.MessageBox.Show(ownerForm, message1, caption1, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    System.Windows.Forms.MessageBox.Show(ownerForm, message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 else
-                    System.Windows.Forms.MessageBox.Show(message1, caption1, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    System.Windows.Forms.MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
         }
 
@@ -391,7 +387,7 @@ namespace WELNEVEL.NAVIS.MapRegister
             XDocument doc;
             // DTDs are ignored and no resolver is set, so the metadata file cannot pull in
             // external content.
-            using (var reader = XmlReader.Create(Path.Combine(dataPath, METADATA_FILE_NAME), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+            using (var reader = XmlReader.Create(metadataPath, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
                 doc = XDocument.Load(reader);
             var mapdsMetadata = doc.Element("MapDataSetMetadata");
             if (mapdsMetadata == null)
