@@ -79,23 +79,23 @@ namespace WELNEVEL.NAVIS.MapRegister
         /// </summary>
         internal static void ShowErrorCommon(string message, WinType type, IWin32Window ownerForm, System.Windows.Window ownerWin = null)
         {
-            var message1 = string.Format("{0} \n\n {1}", Resources.t_register_failed, message);
+            var errorMessage = string.Format("{0} \n\n {1}", Resources.t_register_failed, message);
             var caption = Resources.t_title;
 
             // decide whether to show the WPF or legacy Forms dialog
             if (type == WinType.wpf)
             {
                 if (ownerWin != null)
-                    MessageBox.Show(ownerWin, message1, caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(ownerWin, errorMessage, caption, MessageBoxButton.OK, MessageBoxImage.Error);
                 else
-                    MessageBox.Show(message1, caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(errorMessage, caption, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else if (type == WinType.form)
             {
                 if (ownerForm != null)
-                    System.Windows.Forms.MessageBox.Show(ownerForm, message1, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                    System.Windows.Forms.MessageBox.Show(ownerForm, errorMessage, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 else
-                    System.Windows.Forms.MessageBox.Show(message1, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                    System.Windows.Forms.MessageBox.Show(errorMessage, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
         }
 
@@ -346,9 +346,9 @@ namespace WELNEVEL.NAVIS.MapRegister
                     }
 
                 }
-                catch (Exception e1)
+                catch (Exception e)
                 {
-                    var message = TH.Localise(TH.T_ERROR) + "\n" + e1.Message;
+                    var message = TH.Localise(TH.T_ERROR) + "\n" + e.Message;
                     ShowErrorCommon(message, type, ownerForm, ownerWin);
                     continue;
                 }
@@ -395,14 +395,14 @@ namespace WELNEVEL.NAVIS.MapRegister
                 ShowErrorCommon(string.Format(Resources.t_metadata_unknown_format, metadataPath), type, ownerForm, ownerWin);
                 return false;
             }
-            var se = mapdsMetadata.Element("Name");
-            if (se == null)
+            var nameElement = mapdsMetadata.Element("Name");
+            if (nameElement == null)
             {
                 ShowErrorCommon(string.Format(Resources.t_metadata_unknown_format, metadataPath), type, ownerForm, ownerWin);
                 return false;
             }
 
-            var dataName = se.Value;
+            var dataName = nameElement.Value;
 
             string usedDataPath;
             if (CheckRegistrationExists(dataName, out usedDataPath))
@@ -438,7 +438,7 @@ namespace WELNEVEL.NAVIS.MapRegister
             {
                 if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
                 {
-                    value = Registry.GetValue(GetAnotherRegisterPath(), name, null);
+                    value = Registry.GetValue(GetAnotherRegistryPath(), name, null);
                 }
             }
 
@@ -464,7 +464,7 @@ namespace WELNEVEL.NAVIS.MapRegister
             }
         }
 
-        private static string GetAnotherRegisterPath()
+        private static string GetAnotherRegistryPath()
         {
             if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
             {
