@@ -110,7 +110,7 @@ namespace WELNEVEL.NAVIS.MapRegister
                 return;
 
             CmdOptions.Instance.Items = _zipDialog.FileNames;
-            sourcesTxb.Text = string.Join(";", _zipDialog.FileNames.ToArray());
+            sourcesTxb.Text = string.Join(";", _zipDialog.FileNames);
         }
 
         private void selectTarget_Click(object sender, RoutedEventArgs e)
