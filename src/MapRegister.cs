@@ -147,7 +147,6 @@ namespace WELNEVEL.NAVIS.MapRegister
 
         internal static void ShowInfo(string message, string caption, WinType type, IWin32Window ownerForm, System.Windows.Window ownerWin = null)
         {
-
             // decide whether to show the WPF or legacy Forms dialog
             if (type == WinType.wpf)
             {
